@@ -34,7 +34,7 @@ namespace ReadLockFile
                     // rather than written anywhere else.
                     if (subKey == null)
                     {
-                        OutputDebugString(@"The registry path '{registryPath}' does not exist or cannot be accessed.");
+                        OutputDebugString($"The registry path '{registryPath}' does not exist or cannot be accessed.");
                         return;
                     }
 
@@ -43,12 +43,12 @@ namespace ReadLockFile
 
                     if (InstalledPath != null)
                     {
-                        OutputDebugString(@"The value of '{keyName}' is: {value}");
+                        OutputDebugString($"The value of '{keyName}' is: {InstalledPath}");
                         LogFilePath = InstalledPath?.ToString() + @"\RMM Scanning Tool\ApplicationLog";
                     }
                     else
                     {
-                        OutputDebugString(@"The key '{keyName}' does not exist in the specified path.");
+                        OutputDebugString($"The key '{keyName}' does not exist in the specified path.");
                     }
                 }
 

@@ -262,8 +262,7 @@ namespace ReadLockFile
                                             if (strLine.Contains("ipv4"))
                                             {
                                                 strIP = strLine.Split('"')[1];
-                                                tempPath = p.strXMLPath + "\\temp\\" + strIP + ".xml";
-                                                writestream = new FileStream(tempPath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite);
+                                                writestream = new FileStream(p.strXMLPath + "\\temp\\" + strIP + ".xml", FileMode.Create, FileAccess.Write, FileShare.ReadWrite);
                                                 writer = new StreamWriter(writestream);
                                                 writer.WriteLine(strNewLine);
                                             }
