@@ -170,8 +170,6 @@ static unsigned finish(struct list *l)
 {
     if (l->size > 0)
         l->buffer[l->used] = '\0';
-    if (l->used == 0 && l->size > 1)
-        l->buffer[1] = '\0';
     return l->used;
 }
 
