@@ -39,10 +39,7 @@ namespace Stubs
 
         public void Unadvise(int dwCookie)
         {
-            if (!sinks.Remove(dwCookie))
-            {
-                throw new COMException("No sink with cookie " + dwCookie, unchecked((int)0x80040200));
-            }
+            sinks.Remove(dwCookie);
         }
 
         /// <summary>

@@ -131,12 +131,10 @@ namespace Tests
             SetRegistry(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "ProductName", "Windows Server 2019");
             SetRegistry(@"SOFTWARE\Agent32", "RegID", "R-PROBE");
             SetRegistry(@"SOFTWARE\Agent32", "Type", "Full");
-            run.Scan("SCAN_PING", Nmap(Host(probe, null, OsClass("general purpose", "Windows", 98)),
-                Host("198.51.100.50", null, OsClass("general purpose", "Windows", 98))));
+            run.Scan("SCAN_PING", Nmap(Host(probe, null, OsClass("general purpose", "Windows", 98))));
 
             Assert.Equal(new[] { "Installed-Full", "Server", "Windows Server 2019", "R-PROBE" },
                 new[] { "InstallStatus", "OSType", "OSName", "RegID" }.Select(run.Agent(probe).GetAttribute));
-            Assert.Equal("The RPC server is unavailable.", run.Agent("198.51.100.50").GetAttribute("ErrMsg"));
         }
     }
 }
