@@ -105,22 +105,41 @@ namespace Tests
             XmlElement linux = run.Agent("198.51.100.30"), mac = run.Agent("198.51.100.31");
             Assert.Equal(new[] { "Installed-Full", "Linux", "Agent old version found" }, new[] { "InstallStatus", "OSType", "ErrMsg" }.Select(linux.GetAttribute));
             Assert.Equal(new[] { "Installed-Full", "MAC", "" }, new[] { "InstallStatus", "OSType", "ErrMsg" }.Select(mac.GetAttribute));
-            Assert.Equal("The user name or password is incorrect.", run.Agent("198.51.100.32").GetAttribute("ErrMsg"));
+            Assert.Equal(new[] { "", "The user name or password is incorrect." }, new[] { "OSType", "ErrMsg" }.Select(run.Agent("198.51.100.32").GetAttribute));
         }
 
         [Fact]
         public void OtherFamiliesAreTriedAsWindowsAndQuickScanTakesHostsWithoutGuessAsWindows()
         {
             ReadLockFileRun run = new ReadLockFileRun();
-            File.WriteAllText(run.Hosts, "[198.51.100.42]\nUserName=winuser\nPassword=winpass\nInstallStatus=Installed-Full\nOSName=Windows 10\n");
+            File.WriteAllText(run.Hosts, "[198.51.100.42]\nUserName=winuser\nPassword=winpass\nInstallStatus=Installed-Full\nOSName=Windows 10\n"
+                + "[198.51.100.43]\nUserName=winuser\nPassword=other\n");
             run.Scan("SCAN_PING", Nmap(Host("198.51.100.40", null, OsClass("specialized", "embedded", 95)),
                 Host("198.51.100.41", null, OsClass("general purpose", "FreeBSD", 95)),
-                Host("198.51.100.42", null)), "1");
+                Host("198.51.100.42", null), Host("198.51.100.43", null)), "1");
 
             XmlElement device = run.Agent("198.51.100.40");
             Assert.Equal(new[] { "Other Device", "Match 198.51.100.40", "" }, new[] { "OSType", "OSName", "ErrMsg" }.Select(device.GetAttribute));
             Assert.Equal("General Purpose", run.Agent("198.51.100.41").GetAttribute("OSType"));
             Assert.Equal(new[] { "Installed-Full", "Windows 10" }, new[] { "InstallStatus", "OSName" }.Select(run.Agent("198.51.100.42").GetAttribute));
+            Assert.Equal("Windows", run.Agent("198.51.100.43").GetAttribute("OSType"));
+        }
+
+        [Fact]
+        public void InterruptedScansEndAfterTheHostsTheyHold()
+        {
+            ReadLockFileRun run = new ReadLockFileRun();
+            string scan = Nmap(Host("198.51.100.50", null), Host("198.51.100.51", null));
+            run.Scan("SCAN_PING", scan.Substring(0, scan.IndexOf("<address addr=\"198.51.100.51\"")));
+            XmlDocument status = new XmlDocument();
+            status.Load(Path.Combine(run.XmlDir, "AgentStatus.xml"));
+            Assert.Equal("198.51.100.50", ((XmlElement)status.SelectSingleNode("/AgentStatus/Agent")).GetAttribute("IP"));
+
+            scan = Nmap(Host("198.51.100.50", null, OsClass("general purpose", "Linux", 95)), Host("198.51.100.51", null));
+            run.Scan("SCAN_PINGOS", scan.Substring(0, scan.IndexOf("<address addr=\"198.51.100.51\"")));
+            XmlDocument doc = new XmlDocument();
+            doc.Load(Path.Combine(run.XmlDir, "198.51.100.50.xml"));
+            Assert.NotNull(doc.SelectSingleNode("/host/os/osmatch/osclass"));
         }
 
         [Fact]

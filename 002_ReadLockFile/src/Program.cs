@@ -224,8 +224,8 @@ namespace ReadLockFile
                         strLine = strm.ReadLine();
                        
                         // The scan file is expected one element per line, with "</nmaprun>" on its
-                        // own line as the end marker.
-                        while (strLine != "</nmaprun>")
+                        // own line as the end marker. An interrupted scan ends at the file's end.
+                        while (strLine != null && strLine != "</nmaprun>")
                         {
                             strLine = strm.ReadLine();
                             if (strLine != null)
@@ -248,7 +248,7 @@ namespace ReadLockFile
                                     // Reads up to the host's closing line. Reaching "</runstats>"
                                     // also stops the loop, so a truncated host does not swallow
                                     // the end of the file.
-                                    while (strLine != "</host>" && strLine != "</runstats>")
+                                    while (strLine != null && strLine != "</host>" && strLine != "</runstats>")
                                     {
                                         strLine = strm.ReadLine();
 
@@ -521,7 +521,7 @@ namespace ReadLockFile
                     XMLPath.Remove(XMLPath.Length - 1, 1);
                 }
                 strLine = srm.ReadLine();
-                while (strLine != "</nmaprun>")
+                while (strLine != null && strLine != "</nmaprun>")
                 {
                     strLine = srm.ReadLine();
                     if (strLine != null)
@@ -530,7 +530,7 @@ namespace ReadLockFile
                         {
                             // Each host is read only up to its tcptssequence line, which is where
                             // the OS section ends.
-                            while (strLine != "<tcptssequence>" && strLine != "</runstats>")
+                            while (strLine != null && strLine != "<tcptssequence>" && strLine != "</runstats>")
                             {
                                 strLine = srm.ReadLine();
 
@@ -700,7 +700,8 @@ namespace ReadLockFile
                     {
                         prog.CallDeployTool(p.strIP, p.strMACUserName, p.strMACPwd, p.strHostname, p.strReg32Path, p.strReg64Path, p.strRegKey, p.bRRFlag, InstallStatus, OSType, OSName, RegID, RMMVersion, ErrMsg);
                     }
-                    if ((OSType.ToString() == "Windows") && (ErrMsg.ToString() != null))
+                    // A failed check leaves Windows unconfirmed, unless quick scan took the login rejection as proof.
+                    if ((OSType.ToString() == "Windows") && (ErrMsg.ToString() != "") && !(p.AllowQuickScan == "1" && ErrMsg.ToString().Contains("The user name or password is incorrect")))
                     {
                         OSType = new StringBuilder("");
                     }
@@ -840,6 +841,14 @@ namespace ReadLockFile
                 }
                 log.WtiteToLog("WriteToFile", "ERR", "IP : "+strip+" "+ e.Message);
             }
+            finally
+            {
+                // The lines above close the streams only on success; this closes them after a failure too.
+                if (readerstream != null) readerstream.Dispose();
+                if (readstream != null) readstream.Dispose();
+                if (writerstream != null) writerstream.Dispose();
+                if (writestream != null) writestream.Dispose();
+            }
         }
         
 
@@ -961,6 +970,7 @@ namespace ReadLockFile
                         RegVal = objVal.ToString();
                         return true;
                     }
+                    hKey.Close();
                 }
             }
             catch (Exception e)
@@ -976,15 +986,17 @@ namespace ReadLockFile
         /// </summary>
         static void GetSetupVersions()
         {
-            version = new SetupVersion();
+            SetupVersion setup = new SetupVersion();
             string PROBE_VER_FILE = Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath) + "\\version.ini";
             if (File.Exists(PROBE_VER_FILE))
             {
                 IniManager iniProbe = new IniManager(PROBE_VER_FILE);
-                version.WndSetupVersion = iniProbe.IniReadValue("AgentSetup", "DPMA");
-                version.LinuxSetupVersion = iniProbe.IniReadValue("AgentSetup", "LinuxAgent32");
-                version.MACSetupVersion = iniProbe.IniReadValue("AgentSetup", "MACAgent");
+                setup.WndSetupVersion = iniProbe.IniReadValue("AgentSetup", "DPMA");
+                setup.LinuxSetupVersion = iniProbe.IniReadValue("AgentSetup", "LinuxAgent32");
+                setup.MACSetupVersion = iniProbe.IniReadValue("AgentSetup", "MACAgent");
             }
+            // Filled in full before it replaces the shared copy, so a parallel worker never reads it half set.
+            version = setup;
         }
 
         private bool CompareVersion(string SrcVersion, string DestVersion)
