@@ -27,11 +27,11 @@ namespace ReadLockFile
         /// <summary>
         /// Lock for CompleteThread, which is incremented from callback threads.
         /// </summary>
-        static object _object = new object();
+        static object _completeThreadLock = new object();
         /// <summary>
         /// Lock for StatusWriter, because several workers append to the one status file at once.
         /// </summary>
-        static object _object1 = new object();
+        static object _statusWriterLock = new object();
         /// <summary>
         /// Incremented only on the main thread, once per host handed to a worker. Main waits until
         /// CompleteThread reaches this value.
@@ -107,7 +107,6 @@ namespace ReadLockFile
             Params p = new Params();
             CLog log = new CLog();
             log.WtiteToLog("Main", "MSG", "Started");
-            Program prog = new Program();
             // Allows only one running instance. A second copy exits before touching any files.
             if (Process.GetProcessesByName(Process.GetCurrentProcess().ProcessName).Length > 1)
                 return;
@@ -122,8 +121,8 @@ namespace ReadLockFile
             p.strReg64Path = new StringBuilder(255);
             p.strRegKey = new StringBuilder(255);
             p.strXMLPath = new StringBuilder(255);
+            StringBuilder strRRFlag = new StringBuilder(255);
             StringBuilder nmapXMLPath = new StringBuilder(255);
-            StringBuilder uniXMLPath = new StringBuilder(255);
 
             FileStream readstream = null;
             StreamReader strm = null;
@@ -167,14 +166,14 @@ namespace ReadLockFile
                 p.strReg64Path = new StringBuilder(args[8]);
                 p.strRegKey = new StringBuilder(args[9]);
                 p.strXMLPath = new StringBuilder(args[10]);
-                uniXMLPath = new StringBuilder(args[11]);
-                nmapXMLPath = new StringBuilder(args[12]);
+                nmapXMLPath = new StringBuilder(args[11]);
+                strRRFlag = new StringBuilder(args[12]);
                 // "1" enables quick scan, where a host with no OS detected is treated as Windows.
                 p.AllowQuickScan = args[13];
                 p.OSName = string.Empty;
                 if (strOption.ToUpper() == "SCAN_PINGOS")
                 {
-                    UpdateXML(p.strXMLPath, uniXMLPath);
+                    UpdateXML(p.strXMLPath, nmapXMLPath);
                 }
                 else
                 {
@@ -183,7 +182,7 @@ namespace ReadLockFile
                         p.bRRFlag = true;
                         // The literal "0" in the twelfth argument turns the RR flag off. Any other
                         // value leaves it on.
-                        if (nmapXMLPath.ToString() == "0")
+                        if (strRRFlag.ToString() == "0")
                         {
                             p.bRRFlag = false;
                         }
@@ -205,14 +204,14 @@ namespace ReadLockFile
                         }
                         tempPath = tempPath + "\\AgentStatus.xml";
                         // Append mode, shared so other readers can open it. The writer is shared
-                        // by all workers, and its writes are guarded by _object1.
+                        // by all workers, and its writes are guarded by _statusWriterLock.
                         StatusWrite = new FileStream(tempPath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
                         StatusWriter = new StreamWriter(StatusWrite);
                         // AutoFlush makes each status line reach the file as soon as a worker
                         // writes it.
                         StatusWriter.AutoFlush = true;
                         StatusWriter.WriteLine("<AgentStatus>");
-                        readstream = new FileStream(uniXMLPath.ToString(), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                        readstream = new FileStream(nmapXMLPath.ToString(), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                         strm = new StreamReader(readstream);
 
                         // Drops one trailing backslash so the "\\temp" and "\\ip.xml" joins below
@@ -327,12 +326,12 @@ namespace ReadLockFile
                                                     if (os_family.ToUpper().Contains("WINDOWS"))
                                                     {
                                                         p.OSName = "Windows";
-                                                        log.WtiteToLog("Main", "MSG", os_family.ToString());
+                                                        log.WtiteToLog("Main", "MSG", os_family);
                                                     }
                                                     else if (os_family.ToUpper().Contains("LINUX"))
                                                     {
                                                         p.OSName = "Linux";
-                                                        log.WtiteToLog("Main", "MSG", os_family.ToString());
+                                                        log.WtiteToLog("Main", "MSG", os_family);
                                                     }
                                                     else if (os_family.ToUpper().Contains("MAC"))
                                                     {
@@ -443,7 +442,7 @@ namespace ReadLockFile
 
                                 }
                                
-                                if (writer != null && writer != null)
+                                if (writer != null)
                                 {
                                     writer.Close();
                                 }
@@ -501,7 +500,6 @@ namespace ReadLockFile
         /// </summary>
         private static bool UpdateXML(StringBuilder XMLPath, StringBuilder nmapXMLPath)
         {
-            Program prog = new Program();
             CLog log = new CLog();
             FileStream readstream = null;
             StreamReader srm = null;
@@ -543,8 +541,8 @@ namespace ReadLockFile
                                         PathName = XMLPath + "\\" + strIP + ".xml";
                                         if (File.Exists(PathName))
                                         {
-                                            FileStream readstrea = new FileStream(PathName, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
-                                            StreamReader sr = new StreamReader(readstrea);
+                                            FileStream readstream1 = new FileStream(PathName, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
+                                            StreamReader sr = new StreamReader(readstream1);
                                             strUniXML = sr.ReadToEnd();
                                             // Drops the closing host tag, which is assumed to be
                                             // the last line followed by CRLF. For a text ending
@@ -553,7 +551,7 @@ namespace ReadLockFile
                                             // trailing "\n".
                                             strUniXML = strUniXML.Remove(strUniXML.Length - 9, 8);
                                             sr.Close();
-                                            readstrea.Close();
+                                            readstream1.Close();
                                         }
 
 
@@ -595,7 +593,7 @@ namespace ReadLockFile
                             }
 
                         }
-                        if (writer != null && writer != null)
+                        if (writer != null)
                         {
                             writer.Close();
                         }
@@ -710,11 +708,10 @@ namespace ReadLockFile
                 // Same tail trim as in UpdateXML. The file must end with "</host>" and a CRLF for
                 // the Agent element to land inside the host element.
                 strRes1 = strRes1.Remove(strRes1.Length - 9, 8);
-                string strAddrtype = p.OSMatchName;
-                strAddrtype = SecurityElement.Escape(strAddrtype);
+                string strOSMatchName = SecurityElement.Escape(p.OSMatchName);
                 // When the check returned no OS name, the scan's match name is used instead. It is
                 // escaped because it goes into an XML attribute value.
-                OSName = (string.IsNullOrEmpty(OSName.ToString())) ? (new StringBuilder(strAddrtype)) : OSName;
+                OSName = (string.IsNullOrEmpty(OSName.ToString())) ? (new StringBuilder(strOSMatchName)) : OSName;
                 
                 // Mark the agent as old when its version is lower than the setup version
                 if (RMMVersion.ToString().Trim() != "")
@@ -749,17 +746,17 @@ namespace ReadLockFile
             {
                 // An unknown or undetected OS is still tried as Windows with the Windows
                 // credentials. If that reveals nothing, the scan's device class is reported.
-                StringBuilder strosName = new StringBuilder("Windows");
-                prog.CallDeployTool(p.strIP, p.strUserName, p.strPwd, p.strHostname, p.strReg32Path, p.strReg64Path, p.strRegKey, p.bRRFlag, InstallStatus, strosName, OSName, RegID, RMMVersion, ErrMsg);
+                StringBuilder strOSType = new StringBuilder("Windows");
+                prog.CallDeployTool(p.strIP, p.strUserName, p.strPwd, p.strHostname, p.strReg32Path, p.strReg64Path, p.strRegKey, p.bRRFlag, InstallStatus, strOSType, OSName, RegID, RMMVersion, ErrMsg);
                 log.WtiteToLog("Main", "READ_INSTALLED using WMI ATTEMPT ", p.strIP.ToString() + ErrMsg.ToString() + ":" + OSType + ":" + OSName + ":" + InstallStatus);
                 if (ErrMsg.ToString().Contains("The user name or password is incorrect"))
                 {
                     OSType = new StringBuilder("Windows");
                 }
-                // Passes on whatever the check wrote into strosName as the OS type.
+                // Passes on whatever the check wrote into strOSType as the OS type.
                 if (OSName.ToString().Contains("Windows"))
                 {
-                    OSType = strosName;
+                    OSType = strOSType;
                 }
                 if (RMMVersion.ToString().Trim() != "" && OSName.ToString().ToUpper().Contains("WINDOWS"))
                 {
@@ -782,9 +779,8 @@ namespace ReadLockFile
                         OSType = new StringBuilder("");
                     }
                     ErrMsg = new StringBuilder("");
-                    string strAddrtype = p.OSMatchName;
-                    strAddrtype = SecurityElement.Escape(strAddrtype);
-                    OSName = (string.IsNullOrEmpty(OSName.ToString())) ? (new StringBuilder(strAddrtype)) : OSName;
+                    string strOSMatchName = SecurityElement.Escape(p.OSMatchName);
+                    OSName = (string.IsNullOrEmpty(OSName.ToString())) ? (new StringBuilder(strOSMatchName)) : OSName;
                    
                 }
                  
@@ -800,7 +796,7 @@ namespace ReadLockFile
            
             // The shared status writer is not synchronised on its own, so lines from parallel
             // workers would interleave without this lock.
-            lock (_object1)
+            lock (_statusWriterLock)
             {
                 StatusWriter.WriteLine("<Agent IP=\"" + p.strIP + "\" HostName=\"" + p.strHostname + "\" InstallStatus=\"" + InstallStatus + "\"" +
                            " OSType=\"" + OSType + "\" OSName=\"" + OSName + "\" Version=\"" + RMMVersion + "\" RegID=\"" + RegID + "\" ErrMsg=\"" + ErrMsg + "\">" +
@@ -858,7 +854,7 @@ namespace ReadLockFile
         /// </summary>
         private static void CallBack(IAsyncResult ar)
         {
-            lock (_object)
+            lock (_completeThreadLock)
             {
                 CompleteThread++;
             }
@@ -895,7 +891,7 @@ namespace ReadLockFile
         {
             String strRegPath = string.Empty;
             String strInstallType = string.Empty;
-            String strOSType = string.Empty;
+            String strProgramFilesX86 = string.Empty;
             String strOSName = string.Empty;
                                                                                       
             CLog log = new CLog();
@@ -903,8 +899,8 @@ namespace ReadLockFile
             {
                 // "ProgramFilesDir (x86)" exists only on 64-bit Windows, so its presence selects
                 // the 64-bit agent registry path.
-                GetRegValue("Software\\Microsoft\\Windows\\CurrentVersion\\", "ProgramFilesDir (x86)", ref strOSType);
-                if (strOSType.Length > 0)
+                GetRegValue("Software\\Microsoft\\Windows\\CurrentVersion\\", "ProgramFilesDir (x86)", ref strProgramFilesX86);
+                if (strProgramFilesX86.Length > 0)
                 {
                     strRegPath = strReg64Path.ToString();
                 }
