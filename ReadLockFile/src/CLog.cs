@@ -44,7 +44,7 @@ namespace ReadLockFile
                     if (InstalledPath != null)
                     {
                         OutputDebugString($"The value of '{keyName}' is: {InstalledPath}");
-                        LogFilePath = InstalledPath?.ToString() + @"\RMM Scanning Tool\ApplicationLog";
+                        LogFilePath = InstalledPath.ToString() + @"\RMM Scanning Tool\ApplicationLog";
                     }
                     else
                     {
@@ -81,7 +81,7 @@ namespace ReadLockFile
                     SW.WriteLine("Version : " + FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).ProductVersion);
                     SW.WriteLine(Environment.NewLine);
                     SW.WriteLine("DateTime" + "\t" + "FunName" + "\t" + "Type" + "\t" + "Msg");
-                    SW.WriteLine("" + Separater + "" + Environment.NewLine);
+                    SW.WriteLine(Separater + Environment.NewLine);
 
                 }
                 // Entries are tab-separated in the same column order as the header: time,

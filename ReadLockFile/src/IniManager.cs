@@ -48,7 +48,7 @@ namespace ReadLockFile
                 StringBuilder temp = new StringBuilder(255);
                 // The buffer holds 255 characters, so longer values come back truncated; a missing
                 // key yields an empty string.
-                int i = GetPrivateProfileString(Section, Key, "", temp, 255, this.path);
+                GetPrivateProfileString(Section, Key, "", temp, 255, this.path);
                 return temp.ToString();
             }
             catch
@@ -72,7 +72,7 @@ namespace ReadLockFile
                     Marshal.FreeCoTaskMem(ptr);
                     return null;
                 }
-                var tmpString = Marshal.PtrToStringAnsi(ptr, (int)tmpSecLength).ToString();
+                var tmpString = Marshal.PtrToStringAnsi(ptr, (int)tmpSecLength);
                 Marshal.FreeCoTaskMem(ptr);
                 // The returned block is NUL-separated names ending in an extra NUL; dropping the
                 // last character stops Split from yielding a trailing empty name.
