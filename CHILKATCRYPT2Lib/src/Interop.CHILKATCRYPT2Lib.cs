@@ -44,25 +44,9 @@ namespace CHILKATCRYPT2Lib {
             System.Runtime.InteropServices.ComTypes.IConnectionPoint pCP = null;
             // Interface ID of the event interface this provider connects to; FindConnectionPoint
             // looks it up on the container.
-            System.Guid g = new System.Guid(new byte[] {
-                        85,
-                        119,
-                        94,
-                        68,
-                        99,
-                        227,
-                        224,
-                        70,
-                        179,
-                        168,
-                        1,
-                        20,
-                        65,
-                        177,
-                        153,
-                        231});
+            System.Guid g = typeof(_IChilkatCrypt2Events).GUID;
             this.m_ConnectionPointContainer.FindConnectionPoint(ref g, out pCP);
-            this.m_ConnectionPoint = ((System.Runtime.InteropServices.ComTypes.IConnectionPoint)(pCP));
+            this.m_ConnectionPoint = pCP;
             this.m_aEventSinkHelpers = new System.Collections.ArrayList();
         }
         
@@ -80,12 +64,12 @@ namespace CHILKATCRYPT2Lib {
                 int cookie = 0;
                 // Each handler gets its own sink and its own Advise cookie, so PercentDone and
                 // AbortCheck subscriptions share one list but unadvise independently.
-                this.m_ConnectionPoint.Advise(((object)(pSink)), out cookie);
+                this.m_ConnectionPoint.Advise(pSink, out cookie);
                 // The cookie must be kept on the sink; Unadvise needs it to detach exactly this
                 // sink.
                 pSink.m_dwCookie = cookie;
                 pSink.m_PercentDoneDelegate = handler;
-                this.m_aEventSinkHelpers.Add(((object)(pSink)));
+                this.m_aEventSinkHelpers.Add(pSink);
             }
             finally {
                 System.Threading.Monitor.Exit(this);
@@ -105,7 +89,7 @@ namespace CHILKATCRYPT2Lib {
                             _IChilkatCrypt2Events_SinkHelper helper = ((_IChilkatCrypt2Events_SinkHelper)(this.m_aEventSinkHelpers[index]));
                             // Only the first sink whose delegate equals the handler is removed; a
                             // handler added twice needs two removals.
-                            if (((helper.m_PercentDoneDelegate != null) && ((System.Delegate)(helper.m_PercentDoneDelegate)).Equals(((object)(handler))))) {
+                            if (((helper.m_PercentDoneDelegate != null) && helper.m_PercentDoneDelegate.Equals(handler))) {
                                 this.m_aEventSinkHelpers.RemoveAt(index);
                                 this.m_ConnectionPoint.Unadvise(helper.m_dwCookie);
                                 // count was read before RemoveAt, so count > 1 means other sinks
@@ -116,7 +100,7 @@ namespace CHILKATCRYPT2Lib {
                                 // Reached only when the last sink was removed. The connection
                                 // point is released and both fields are nulled, so the next add
                                 // calls Init again and re-finds the connection point.
-                                System.Runtime.InteropServices.Marshal.ReleaseComObject(((object)(this.m_ConnectionPoint)));
+                                System.Runtime.InteropServices.Marshal.ReleaseComObject(this.m_ConnectionPoint);
                                 this.m_ConnectionPoint = null;
                                 this.m_aEventSinkHelpers = null;
                                 break;
@@ -139,10 +123,10 @@ namespace CHILKATCRYPT2Lib {
                 }
                 _IChilkatCrypt2Events_SinkHelper pSink = new _IChilkatCrypt2Events_SinkHelper();
                 int cookie = 0;
-                this.m_ConnectionPoint.Advise(((object)(pSink)), out cookie);
+                this.m_ConnectionPoint.Advise(pSink, out cookie);
                 pSink.m_dwCookie = cookie;
                 pSink.m_AbortCheckDelegate = handler;
-                this.m_aEventSinkHelpers.Add(((object)(pSink)));
+                this.m_aEventSinkHelpers.Add(pSink);
             }
             finally {
                 System.Threading.Monitor.Exit(this);
@@ -158,13 +142,13 @@ namespace CHILKATCRYPT2Lib {
                     if ((index < count)) {
                         do {
                             _IChilkatCrypt2Events_SinkHelper helper = ((_IChilkatCrypt2Events_SinkHelper)(this.m_aEventSinkHelpers[index]));
-                            if (((helper.m_AbortCheckDelegate != null) && ((System.Delegate)(helper.m_AbortCheckDelegate)).Equals(((object)(handler))))) {
+                            if (((helper.m_AbortCheckDelegate != null) && helper.m_AbortCheckDelegate.Equals(handler))) {
                                 this.m_aEventSinkHelpers.RemoveAt(index);
                                 this.m_ConnectionPoint.Unadvise(helper.m_dwCookie);
                                 if ((count > 1)) {
                                     break;
                                 }
-                                System.Runtime.InteropServices.Marshal.ReleaseComObject(((object)(this.m_ConnectionPoint)));
+                                System.Runtime.InteropServices.Marshal.ReleaseComObject(this.m_ConnectionPoint);
                                 this.m_ConnectionPoint = null;
                                 this.m_aEventSinkHelpers = null;
                                 break;

@@ -66,7 +66,7 @@ namespace CHILKATCRYPT2Lib {
                             index = (index + 1);
                         } while ((index < count));
                     }
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(((object)(this.m_ConnectionPoint)));
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(this.m_ConnectionPoint);
                 }
             }
             catch (System.Exception) {
